@@ -28,6 +28,59 @@ internal sealed class Relay
         (this.http, target, this.probe, this.relayed) = (http, targetBase, probe, relayed);
 
     /// <summary>
+    /// Sends the request to TargetBaseUrl as it came and answers with what the server sent. The whole
+    /// response is read before anything is answered, so a server that fails mid-way still gets 502.
+    /// </summary>
+    public async Task Forward(HttpContext context)
+    {
+        var started = DateTime.UtcNow;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var request = context.Request;
+        using var buffer = new MemoryStream();
+        await request.Body.CopyToAsync(buffer, context.RequestAborted);
+        var body = buffer.ToArray();
+        probe.Touch(request.Headers.Cookie, request.Path, body);
+
+        using var upstream = new HttpRequestMessage(new HttpMethod(request.Method), target.TrimEnd('/') + request.GetEncodedPathAndQuery());
+        if (body.Length > 0 || request.ContentLength is not null) upstream.Content = new ByteArrayContent(body);
+        foreach (var (name, values) in request.Headers)
+            if (!Skip(name) && !upstream.Headers.TryAddWithoutValidation(name, (IEnumerable<string?>)values))
+                upstream.Content?.Headers.TryAddWithoutValidation(name, (IEnumerable<string?>)values);
+
+        int status;
+        byte[] response;
+        long bufferedAt;
+        string responseCharset = "";
+        try
+        {
+            using var answer = await http.SendAsync(upstream, HttpCompletionOption.ResponseHeadersRead, context.RequestAborted);
+            response = await answer.Content.ReadAsByteArrayAsync(context.RequestAborted);
+            bufferedAt = clock.ElapsedMilliseconds;
+            status = (int)answer.StatusCode;
+            context.Response.StatusCode = status;
+            foreach (var (name, values) in answer.Headers.Concat(answer.Content.Headers))
+                if (!Skip(name)) context.Response.Headers[name] = values.ToArray();
+            context.Response.ContentLength = response.Length;
+            responseCharset = answer.Content.Headers.ContentType?.CharSet ?? "";
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException)
+        {
+            bufferedAt = clock.ElapsedMilliseconds;
+            status = StatusCodes.Status502BadGateway;
+            response = Encoding.UTF8.GetBytes(UpstreamFailure(ex).message);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "text/plain; charset=utf-8";
+            responseCharset = "utf-8";
+        }
+        await context.Response.Body.WriteAsync(response);
+
+        var requestCharset = MediaTypeHeaderValue.TryParse(request.ContentType, out var type) ? type.Charset.Value ?? "" : "";
+        relayed(new Exchange(Interlocked.Increment(ref seq), started, clock.ElapsedMilliseconds, status, body, requestCharset,
+            response, responseCharset, bufferedAt, request.Method,
+            context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestFeature>()?.RawTarget ?? request.GetEncodedPathAndQuery()));
+    }
+
+    /// <summary>
     /// Proxy-* headers such as Proxy-Authorization belong to the hop into this proxy, so they are
     /// not sent upstream.
     /// </summary>

@@ -7,7 +7,7 @@ public static class CsvText
 {
     /// <summary>One CSV row. Cells containing a comma, quote, or line break
     /// are wrapped in quotes with inner quotes doubled (RFC 4180).</summary>
-    public static string Line(IEnumerable<string> cells)
+    public static string Line(params IEnumerable<string> cells)
         => string.Join(",",
             cells.Select(c => c.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0
                 ? "\"" + c.Replace("\"", "\"\"") + "\""

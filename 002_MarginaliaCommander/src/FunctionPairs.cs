@@ -1,8 +1,6 @@
 /// <summary>The verdict on a pair of functions that share a phase code.</summary>
 public enum PairVerdict { Referential, Uncertain, Coincidental }
 
-public enum SuggestionBasis { ModelWide, CohortMajority, SingleComparable, None }
-
 /// <summary>
 /// Members take values from 0 in declaration order, so reordering renumbers them.
 /// </summary>

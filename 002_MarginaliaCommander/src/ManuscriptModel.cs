@@ -264,7 +264,7 @@ public sealed class ManuscriptModel
     /// </summary>
     public static string Leaf(string fieldId) => fieldId[(fieldId.LastIndexOf('.') + 1)..];
 
-    public Suggestion Suggest(string fieldId, string element)
+    public DocumentViewer.Suggestion Suggest(string fieldId, string element)
     {
         var leaf = Leaf(fieldId);
         // Peers share the last dotted segment, e.g. "a.b.name" and "c.name"; the field itself is
@@ -273,7 +273,7 @@ public sealed class ManuscriptModel
 
         // A model-wide concentration always wins over the field's own cohort.
         if (Elements.TryGetValue(element, out var s) && IsConcentrated(s))
-            return new Suggestion(SuggestionBasis.ModelWide, s.TopIdref, s.TopIdrefUses,
+            return new DocumentViewer.Suggestion(SuggestionBasis.ModelWide, s.TopIdref, s.TopIdrefUses,
                                   s.IdrefUses, leaf, peers.Count, 0);
 
         // No sound model-wide signal: fall back to the field's own leaf cohort,

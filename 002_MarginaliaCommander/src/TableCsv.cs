@@ -58,7 +58,7 @@ public static class TableCsv
         // while a key with no values gives no combinations at all.
         List<List<string>> combos = [[]];
         foreach (var k in keys)
-            combos = [.. combos.SelectMany(prefix => k.Values.Select(v => new List<string>(prefix) { v.Code ?? "" }))];
+            combos = [.. combos.SelectMany(prefix => k.Values.Select(v => new List<string>(prefix) { v.Key ?? "" }))];
         return combos;
     }
 

@@ -142,7 +142,7 @@ public static class Findings
 
     /// <summary>The suggestion sentence, by basis. A cohort majority states the cohort's arithmetic; a model-wide one
     /// states the weaker model-wide fact.</summary>
-    public static string SuggestText(ConstantFinding v, Suggestion s)
+    public static string SuggestText(ConstantFinding v, DocumentViewer.Suggestion s)
     {
         // Fields in the cohort that do not set the element abstain. For example, a CohortSize of
         // 10 with 7 Voters prints "; 3 abstain". When the count is zero the suffix is left out.

@@ -2,7 +2,7 @@ namespace ManuScript.Manuscript.Analysis;
 
 public enum UsageClass { Replicated, Visualization, Unresolved }
 
-public sealed record UsageRecord(UsageHit Hit, UsageClass Class, string ControlKind, string? ResolvedTo, bool Certain, double Ratio);
+public sealed record UsageRecord(UsageHit Hit, global::UsageClass Class, string ControlKind, string? ResolvedTo, bool Certain, double Ratio);
 
 public static class UsageArbitration
 {
