@@ -76,94 +76,98 @@ internal sealed class Panel(ModelRegistry registry, SpeakProbe probe, ProxySetti
         if (!settings.ProbeEnabled && route is PanelRoute.FieldLineage or PanelRoute.FieldDiff or PanelRoute.DocumentDiff or PanelRoute.LoadModel)
         { await Json(context, new { unavailable = settings.ProbeBanner() }); return; }
 
-        // What a missing field index or model image leaves unavailable.
-        object Unavailable(bool needsGraph) => model is null
-            ? new { unavailable = new[] { $"no field index for {manuscript} yet: it comes with Author's field list" } }
-            : new { unavailable = settings.ProbeEnabled
-                ? [$"the model image of {manuscript} is not loaded: load it with the panel's button (or M)"]
-                : settings.ProbeBanner() };
-
-        switch (route)
+        // Reads of the probe that the server fails answer with the relay's message.
+        try
         {
-            case PanelRoute.Fields when model is not null:
-                var all = Findings.All(model, graph);
-                await Json(context, new
-                {
-                    manuscript,
-                    status = Findings.Status(all, graph is not null),
-                    checks = Findings.Ran(all, true, graph is not null).Select(c => c.Payload()),
-                    fields = model.Fields.Values.Select(f => new { summary = f, findings = all.Where(x => x.Field == f.Id), badge = held?.Usage.Badge(f.Id) }),
-                    unavailable = graph is null ? Unavailable(true) : null,
-                });
-                return;
-            case PanelRoute.Field when model is not null && model.Fields.TryGetValue(id, out var summary):
-                await Json(context, new
-                {
-                    summary,
-                    findings = Findings.For(id, model, graph),
-                    usage = held?.Usage.CursorUsage(id),
-                    onScreen = held?.Usage.OnScreen(id),
-                    nameMatches = held?.Usage.NameMatches(id),
-                    neighbours = graph is null ? null : new { uses = graph.Field(id)?.Refs, usedBy = graph.In(id).Select(e => new { from = e.From, e.Ref }) },
-                    unavailable = graph is null ? Unavailable(true) : null,
-                });
-                return;
-            case PanelRoute.ValuePath when graph is not null:
-                await Json(context, new { field = id, path = graph.ValuePath(id).Select(s => new { from = s.From, to = s.To, via = s.Via, depth = s.Depth }) });
-                return;
-            case PanelRoute.FieldLineage or PanelRoute.FieldDiff:
-                var (lines, why) = await probe.FieldLines(session.Id, manuscript, id);
-                if (lines is null) { await Json(context, new { error = why }, 502); return; }
-                if (route == PanelRoute.FieldLineage)
-                {
-                    await Json(context, new { field = id, lineage = SpeakProbe.Lineage(lines, id, model, held), lines = lines.Select(l => new { manuscript = l.Manuscript, status = l.Status }) });
+            switch (route)
+            {
+                case PanelRoute.Fields when model is not null:
+                    var all = Findings.All(model, graph);
+                    await Json(context, new
+                    {
+                        manuscript,
+                        status = Findings.Status(all, graph is not null),
+                        checks = Findings.Ran(all, true, graph is not null).Select(c => c.Payload()),
+                        fields = model.Fields.Values.Select(f => new { summary = f, findings = all.Where(x => x.Field == f.Id), badge = held?.Usage.Badge(f.Id) }),
+                        unavailable = graph is null ? Unavailable(manuscript, model) : null,
+                    });
                     return;
-                }
-                var layers = await probe.Layers(session.Id, lines, id);
-                await Json(context, new
-                {
-                    field = id,
-                    layers = layers.Select(l => new { layer = l.Layer, error = l.Error }),
-                    diffs = layers.Zip(layers.Skip(1)).Where(p => p.First.Raw is not null && p.Second.Raw is not null).Select(p =>
-                        FieldDiff.Compare(p.First.Raw!, p.Second.Raw!) is var d
-                            ? new { from = p.First.Layer, to = p.Second.Layer, d.Added, d.Removed, d.RawDiffers, hunks = d.Hunks.Select(h => h.Payload()) }
-                            : null),
-                });
-                return;
-            case PanelRoute.DocumentDiff when model is not null && model.DetailCache.TryGetValue(id, out var cached):
-                var (raw, error) = await probe.Detail(session.Id, manuscript, id);
-                if (raw is null) { await Json(context, new { error }, 502); return; }
-                var origin = model.DetailOrigin.GetValueOrDefault(id);
-                await Json(context, new { field = id, origin = new { from = origin.From, at = origin.At }, differences = XmlDiff.Differences(cached, XElement.Parse(raw)) });
-                return;
-            case PanelRoute.DocumentDiff:
-                await Json(context, new { unavailable = new[] { $"the model holds no detail document of {id}: it is kept when Author reads or writes the field" } });
-                return;
-            case PanelRoute.TableExport when image is not null:
-                if (image.Fields.GetValueOrDefault(id)?.Table is not { } table) { await Json(context, new { error = $"{id} is not a table" }, 404); return; }
-                await Csv(context, TableCsv.FileName(id), TableCsv.Build(table));
-                return;
-            case PanelRoute.ViewModelExport when image is not null:
-                if (image.ViewModelSection.FindKey(query["key"].ToString()) is not var (collection, viewModel))
-                { await Json(context, new { error = $"no view model \"{query["key"]}\"" }, 404); return; }
-                await Csv(context, ViewModelCsv.FileName(collection["name"] ?? "", viewModel["name"] ?? ""),
-                    ViewModelCsv.Build(viewModel, f => image.Fields.GetValueOrDefault(f), f => image.Fields.GetValueOrDefault(f)?.Path));
-                return;
-            case PanelRoute.DocumentExport when image is not null:
-                if (image.Documents.Set(query["set"].ToString()) is not { } set)
-                { await Json(context, new { error = $"no document set \"{query["set"]}\"" }, 404); return; }
-                await Csv(context, DocumentCsv.FileName(set.Name), DocumentCsv.Build(set, f => image.Fields.GetValueOrDefault(f),
-                    image.ObjectIds.Contains, f => image.Fields.GetValueOrDefault(f)?.Path));
-                return;
-            case PanelRoute.LoadModel:
-                var (ok, reason, report) = await probe.LoadModel(session.Id, manuscript);
-                await Json(context, new { loaded = ok, why = reason, lines = report });
-                return;
-            default:
-                await Json(context, Unavailable(true));
-                return;
+                case PanelRoute.Field when model is not null && model.Fields.TryGetValue(id, out var summary):
+                    await Json(context, new
+                    {
+                        summary,
+                        findings = Findings.For(id, model, graph),
+                        usage = held?.Usage.CursorUsage(id),
+                        onScreen = held?.Usage.OnScreen(id),
+                        nameMatches = held?.Usage.NameMatches(id),
+                        neighbours = graph is null ? null : new { uses = graph.Field(id)?.Refs, usedBy = graph.In(id).Select(e => new { from = e.From, e.Ref }) },
+                        unavailable = graph is null ? Unavailable(manuscript, model) : null,
+                    });
+                    return;
+                case PanelRoute.ValuePath when graph is not null:
+                    await Json(context, new { field = id, path = graph.ValuePath(id).Select(s => new { from = s.From, to = s.To, via = s.Via, depth = s.Depth }) });
+                    return;
+                case PanelRoute.FieldLineage or PanelRoute.FieldDiff:
+                    var (lines, why) = await probe.FieldLines(session.Id, manuscript, id);
+                    if (lines is null) { await Json(context, new { error = why }, 502); return; }
+                    if (route == PanelRoute.FieldLineage)
+                    {
+                        await Json(context, new { field = id, lineage = SpeakProbe.Lineage(lines, id, model, held), lines = lines.Select(l => new { manuscript = l.Manuscript, status = l.Status }) });
+                        return;
+                    }
+                    var layers = await probe.Layers(session.Id, lines, id);
+                    await Json(context, new
+                    {
+                        field = id,
+                        layers = layers.Select(l => new { layer = l.Layer, error = l.Error }),
+                        diffs = layers.Zip(layers.Skip(1)).Where(p => p.First.Raw is not null && p.Second.Raw is not null).Select(p =>
+                            FieldDiff.Compare(p.First.Raw!, p.Second.Raw!) is var d
+                                ? new { from = p.First.Layer, to = p.Second.Layer, d.Added, d.Removed, d.RawDiffers, hunks = d.Hunks.Select(h => h.Payload()) }
+                                : null),
+                    });
+                    return;
+                case PanelRoute.DocumentDiff when model is not null && model.DetailCache.TryGetValue(id, out var cached):
+                    var (raw, error) = await probe.Detail(session.Id, manuscript, id);
+                    if (raw is null) { await Json(context, new { error }, 502); return; }
+                    var origin = model.DetailOrigin.GetValueOrDefault(id);
+                    await Json(context, new { field = id, origin = new { from = origin.From, at = origin.At }, differences = XmlDiff.Differences(cached, XElement.Parse(raw)) });
+                    return;
+                case PanelRoute.DocumentDiff:
+                    await Json(context, new { unavailable = new[] { $"the model holds no detail document of {id}: it is kept when Author reads or writes the field" } });
+                    return;
+                case PanelRoute.TableExport when image is not null:
+                    if (image.Fields.GetValueOrDefault(id)?.Table is not { } table) { await Json(context, new { error = $"{id} is not a table" }, 404); return; }
+                    await Csv(context, TableCsv.FileName(id), TableCsv.Build(table));
+                    return;
+                case PanelRoute.ViewModelExport when image is not null:
+                    if (image.ViewModelSection.FindKey(query["key"].ToString()) is not var (collection, viewModel))
+                    { await Json(context, new { error = $"no view model \"{query["key"]}\"" }, 404); return; }
+                    await Csv(context, ViewModelCsv.FileName(collection["name"] ?? "", viewModel["name"] ?? ""),
+                        ViewModelCsv.Build(viewModel, f => image.Fields.GetValueOrDefault(f), f => image.Fields.GetValueOrDefault(f)?.Path));
+                    return;
+                case PanelRoute.DocumentExport when image is not null:
+                    if (image.Documents.Set(query["set"].ToString()) is not { } set)
+                    { await Json(context, new { error = $"no document set \"{query["set"]}\"" }, 404); return; }
+                    await Csv(context, DocumentCsv.FileName(set.Name), DocumentCsv.Build(set, f => image.Fields.GetValueOrDefault(f),
+                        image.ObjectIds.Contains, f => image.Fields.GetValueOrDefault(f)?.Path));
+                    return;
+                case PanelRoute.LoadModel:
+                    var (ok, reason, report) = await probe.LoadModel(session.Id, manuscript);
+                    await Json(context, new { loaded = ok, why = reason, lines = report });
+                    return;
+                default:
+                    await Json(context, new { unavailable = Unavailable(manuscript, model) });
+                    return;
+            }
         }
+        catch (HttpRequestException e) { await Json(context, new { error = Relay.UpstreamFailure(e).message }, 502); }
     }
+
+    /// <summary>What a missing field index or model image leaves unavailable.</summary>
+    private string[] Unavailable(string manuscript, ManuscriptModel? model) =>
+        model is null ? [$"no field index for {manuscript} yet: it comes with Author's field list"]
+        : settings.ProbeEnabled ? [$"the model image of {manuscript} is not loaded: load it with the panel's button (or M)"]
+        : [.. settings.ProbeBanner()];
 
     /// <summary>Puts the field id into Author's search dialog, step by step; the first step that fails ends it.</summary>
     private object Sync(string id)

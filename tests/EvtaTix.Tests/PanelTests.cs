@@ -119,6 +119,19 @@ public sealed class PanelTests(Running run)
     }
 
     [Fact]
+    public async Task A_refused_image_answers_its_reason_and_the_shape_of_the_reply()
+    {
+        (await run.Post(run.Proxy, "/server", Running.Envelope("<ManuScript.getLineageRq manuscript=\"Nowhere\"/>"), "sid=nowhere")).Dispose();
+        var page = await run.Http.GetStringAsync(run.Proxy.Url + "/evtatix/");
+        var label = System.Text.RegularExpressions.Regex.Match(page, "\"label\":\"(\\w+)\",\"manuscript\":\"Nowhere\"").Groups[1].Value;
+        using var rs = await run.Http.PostAsync(run.Proxy.Url + "/evtatix/loadmodel?session=" + label, null);
+        var load = JsonDocument.Parse(await rs.Content.ReadAsStringAsync()).RootElement;
+        Assert.False(load.GetProperty("loaded").GetBoolean());
+        Assert.Equal("getModelImageRs status=failure", load.GetProperty("why").GetString());
+        Assert.Contains(load.GetProperty("lines").EnumerateArray(), l => l.GetString()!.StartsWith("(b) NO element with local-name 'model'"));
+    }
+
+    [Fact]
     public async Task Rejected_requests_answer_405_or_404()
     {
         async Task<HttpStatusCode> Status(string route) => (await run.Http.GetAsync(run.Proxy.Url + "/evtatix/" + route)).StatusCode;
