@@ -7,9 +7,9 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = ar
 var config = builder.Configuration;
 var settings = ProxySettings.From(config);
 var target = config["TargetBaseUrl"] ?? "";
-var listen = (config["Urls"] ?? "http://localhost:8099").Split(';')[0];
-builder.WebHost.UseUrls(listen);
-if (Relay.CheckTarget(target, listen) is { } refused)
+var urls = config["Urls"] ?? "http://localhost:8099";
+builder.WebHost.UseUrls(urls);
+if (Relay.CheckTarget(target, urls.Split(';')[0]) is { } refused)
 {
     Console.Error.WriteLine(refused);
     return 1;
