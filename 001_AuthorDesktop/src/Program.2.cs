@@ -121,9 +121,10 @@ internal sealed class Panel(ModelRegistry registry, SpeakProbe probe, ProxySetti
                         field = id,
                         layers = layers.Select(l => new { layer = l.Layer, error = l.Error }),
                         diffs = layers.Zip(layers.Skip(1)).Where(p => p.First.Raw is not null && p.Second.Raw is not null).Select(p =>
-                            FieldDiff.Compare(p.First.Raw!, p.Second.Raw!) is var d
-                                ? new { from = p.First.Layer, to = p.Second.Layer, d.Added, d.Removed, d.RawDiffers, hunks = d.Hunks.Select(h => h.Payload()) }
-                                : null),
+                        {
+                            var d = FieldDiff.Compare(p.First.Raw!, p.Second.Raw!);
+                            return new { from = p.First.Layer, to = p.Second.Layer, d.Added, d.Removed, d.RawDiffers, hunks = d.Hunks.Select(h => h.Payload()) };
+                        }),
                     });
                     return;
                 case PanelRoute.DocumentDiff when model is not null && model.DetailCache.TryGetValue(id, out var cached):

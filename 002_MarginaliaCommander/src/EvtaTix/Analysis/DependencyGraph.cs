@@ -16,7 +16,16 @@ public sealed class DependencyGraph(ImageProjection image)
     public IEnumerable<ProjectedField> Nodes() => image.Fields.Values;
 
     /// <summary>Puts a field projected again (after a write) in place of the one the image held.</summary>
-    public void Update(ProjectedField field) => image.Fields[field.Id] = field;
+    public void Update(ProjectedField field)
+    {
+        image.Fields[field.Id] = field;
+        iterators = null;
+    }
+
+    /// <summary>Object → the fields that iterate it; built on first use and again after an update.</summary>
+    private ILookup<string, string>? iterators;
+    private ILookup<string, string> Iterators =>
+        iterators ??= Nodes().SelectMany(f => Iterated(f).Select(o => (Object: o, f.Id))).ToLookup(i => i.Object, i => i.Id, StringComparer.Ordinal);
 
     /// <summary>Whether a reference names a field or an object of this image.</summary>
     bool Resolves(FieldRef r) => image.Fields.ContainsKey(r.To) || image.ObjectIds.Contains(r.To);
@@ -41,7 +50,7 @@ public sealed class DependencyGraph(ImageProjection image)
     /// <summary>Each object this field iterates that other fields iterate too, with how many fields do.</summary>
     public IEnumerable<(string Declaration, int Fields)> SharedIterations(string id) =>
         Field(id) is { } field
-            ? Iterated(field).Select(o => (o, Nodes().Count(f => Iterated(f).Contains(o)))).Where(s => s.Item2 > 1)
+            ? Iterated(field).Select(o => (o, Iterators[o].Count())).Where(s => s.Item2 > 1)
             : [];
 
     /// <summary>This field's lookup keys whose literal the looked-up table's key of that name does not list.</summary>
