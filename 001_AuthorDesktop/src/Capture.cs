@@ -25,7 +25,7 @@ internal sealed class CaptureWriter : IDisposable
     {
         // The day comes from the local date of the exchange time, so files roll over at local
         // midnight.
-        var path = Path.Combine(dir, $"session-{x.Ts.ToLocalTime():yyyy-MM-dd}.jsonl");
+        var path = Path.Combine(dir, FormattableString.Invariant($"session-{x.Ts.ToLocalTime():yyyy-MM-dd}.jsonl"));
         if (path != currentPath)
         {
             file?.Dispose();
@@ -42,7 +42,7 @@ internal sealed class CaptureWriter : IDisposable
         var (verb, err) = VerbExtractor.Extract(x.Request);
         var line = new CaptureLine(
             Seq: x.Seq,
-            Ts: x.Ts.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+            Ts: x.Ts.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture),
             DurationMs: x.DurationMs,
             Method: x.Method,
             Path: x.RawTarget,

@@ -45,8 +45,8 @@ public sealed record ManuscriptLineage(
             // Matches the name "responses" as it is written, prefix included.
             if (!reader.ReadToFollowing("responses")) return (null, "no <responses> element");
             // Moves onto the first child; with IgnoreWhitespace that is either an element or the
-            // closing tag of an empty responses.
-            if (!reader.Read()) return (null, "empty <responses>");
+            // closing tag of an empty responses. A self-closing responses has no child to move to.
+            if (reader.IsEmptyElement || !reader.Read()) return (null, "empty <responses>");
             int ordinal = 0;
             // The loop stops at responses' end tag, so ordinal counts only direct child elements.
             while (reader.NodeType == System.Xml.XmlNodeType.Element)

@@ -49,10 +49,13 @@ public static class XmlPretty
     }
 
     /// <summary>
-    /// Rebuilt from the name and attributes only, so no children are serialized.
+    /// Rebuilt from the name and attributes only, so no children are serialized. A prefix declared on an
+    /// ancestor is declared on the copy too, so the open tag keeps the prefix the close tag uses.
     /// </summary>
     private static string EmptyTag(XElement e)
-        => new XElement(e.Name, e.Attributes()).ToString(SaveOptions.DisableFormatting);
+        => new XElement(e.Name, e.Attributes(),
+            e.GetPrefixOfNamespace(e.Name.Namespace) is { Length: > 0 } p && e.Attribute(XNamespace.Xmlns + p) is null ? new XAttribute(XNamespace.Xmlns + p, e.Name.NamespaceName) : null)
+            .ToString(SaveOptions.DisableFormatting);
 
     /// <summary>The tag name as written, with its namespace prefix if it has one: <c>xs:schema</c>,
     /// <c>pin</c> — not <c>{uri}schema</c>, which is what the internal name gives.</summary>

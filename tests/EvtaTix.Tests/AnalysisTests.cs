@@ -139,6 +139,11 @@ public sealed class AnalysisTests
         var (items, _) = EnvelopeReader.Responses(Reply("<ManuScript.getFieldDetailRs status=\"failure\"><message/></ManuScript.getFieldDetailRs>"));
         Assert.Equal((null, "getFieldDetailRs status=failure; carries message"), FieldDiff.RawField(items![0]));
         Assert.Null(EnvelopeReader.Pair(["Base", "Motor"], items)[1].Response);
+        // A prefix the envelope declares and a '>' inside an attribute value are read as XML reads them.
+        var (prefixed, _) = EnvelopeReader.Responses("<e xmlns:m=\"urn:m\"><responses><m:getFieldDetailRs status=\"success\" note=\"a>b\"><f/></m:getFieldDetailRs><m:getFieldDetailRs status=\"failure\"><m:message/></m:getFieldDetailRs></responses></e>");
+        Assert.Equal(("<f/>", null), FieldDiff.RawField(prefixed![0]));
+        Assert.Equal((null, "getFieldDetailRs status=failure; carries message"), FieldDiff.RawField(prefixed[1]));
+        Assert.Equal("<f xmlns:m=\"urn:m\">\n  <m:g xmlns:m=\"urn:m\">\n    <a />\n  </m:g>\n</f>", XmlPretty.Format("<f xmlns:m=\"urn:m\"><m:g><a/></m:g></f>"));
         var diff = FieldDiff.Compare("<f><a/></f>", "<f>\n  <a/>\n</f>");
         Assert.Equal((0, 0, true), (diff.Added, diff.Removed, diff.RawDiffers));
         Assert.Equal(["/f @v: \"1\" → \"2\"", "/f: child 2 <c> only in the second"],

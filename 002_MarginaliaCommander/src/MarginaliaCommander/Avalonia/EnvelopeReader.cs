@@ -3,15 +3,16 @@ using System.Xml.Linq;
 
 namespace MarginaliaCommander.Avalonia;
 
-/// <summary>One child of a response envelope's &lt;responses&gt; element: its tag name, its status attribute and its raw XML.</summary>
-public sealed record EnvelopeItem(string Name, string? Status, string Raw)
+/// <summary>One child of a response envelope's &lt;responses&gt; element: its tag name, its status attribute, its raw XML
+/// and the prefixes the envelope declares above it.</summary>
+public sealed record EnvelopeItem(string Name, string? Status, string Raw, XmlNamespaceManager? Scope = null)
 {
-    public XElement Element() => XElement.Parse(Raw);
+    public XElement Element() => XElement.Load(XmlReader.Create(new StringReader(Raw), new XmlReaderSettings { IgnoreWhitespace = true }, new XmlParserContext(null, Scope, null, XmlSpace.None)));
 
     /// <summary>The raw text between the start and end tags; empty for a self-closing element.</summary>
     public string Inner()
     {
-        var start = Raw.IndexOf('>') + 1;
+        var start = EnvelopeReader.TagEnd(Raw, 0) + 1;
         // For a self-closing start tag the character before the closing bracket is a slash, so
         // there is no inner text.
         if (Raw[start - 2] == '/')
@@ -50,6 +51,7 @@ public static class EnvelopeReader
         var depth = 0;
         var itemStart = -1;
         var inResponses = false;
+        var scope = new XmlNamespaceManager(new NameTable());
         string? itemName = null;
         for (var i = 0; i < text.Length; i++)
         {
@@ -78,7 +80,7 @@ public static class EnvelopeReader
                     // runs from its start tag to this end tag.
                     if (inResponses && depth == 2 && itemStart >= 0)
                     {
-                        items.Add(Item(itemName!, text[itemStart..(end + 1)]));
+                        items.Add(Item(itemName!, text[itemStart..(end + 1)], scope));
                         itemStart = -1;
                     }
                     // Only a responses element that is a child of the root counts; deeper ones are
@@ -90,10 +92,19 @@ public static class EnvelopeReader
                 {
                     if (depth == 1 && name == "responses")
                         inResponses = true;
+                    // Items are parsed apart from the envelope, so the prefixes the root and responses
+                    // declare are kept for them.
+                    if (depth == 0 || inResponses && depth == 1)
+                    {
+                        var tag = StartTag(text[i..(end + 1)]);
+                        while (tag.MoveToNextAttribute())
+                            if (tag.Name.StartsWith("xmlns:", StringComparison.Ordinal))
+                                scope.AddNamespace(tag.Name[6..], tag.Value);
+                    }
                     if (inResponses && depth == 2)
                     {
                         if (selfClosing)
-                            items.Add(Item(name, text[i..(end + 1)]));
+                            items.Add(Item(name, text[i..(end + 1)], scope));
                         else
                         {
                             itemStart = i;
@@ -113,18 +124,25 @@ public static class EnvelopeReader
         return (null, "no <responses> element");
     }
 
-    private static EnvelopeItem Item(string name, string raw)
+    private static EnvelopeItem Item(string name, string raw, XmlNamespaceManager scope)
     {
-        var startTag = raw[..(raw.IndexOf('>') + 1)];
-        // The start tag alone is made self-closing so it parses as a complete element and the
-        // status can be read without the item's content.
-        var status = XElement.Parse(startTag.EndsWith("/>") ? startTag : startTag[..^1] + "/>").Attribute("status")?.Value;
-        return new(name, status, raw);
+        var status = StartTag(raw[..(TagEnd(raw, 0) + 1)]).GetAttribute("status");
+        return new(name, status, raw, scope);
+    }
+
+    private static XmlTextReader StartTag(string startTag)
+    {
+        // The start tag alone is made self-closing so it parses as a complete element and its
+        // attributes can be read without the content; prefixes are left unresolved, since they
+        // may be declared on an ancestor.
+        var reader = new XmlTextReader(new StringReader(startTag.EndsWith("/>") ? startTag : startTag[..^1] + "/>")) { Namespaces = false };
+        reader.MoveToContent();
+        return reader;
     }
 
     private static bool Starts(string t, int i, string s) => string.CompareOrdinal(t, i, s, 0, s.Length) == 0;
 
-    private static int TagEnd(string t, int i)
+    internal static int TagEnd(string t, int i)
     {
         char? quote = null;
         for (var j = i + 1; j < t.Length; j++)
