@@ -188,7 +188,7 @@ public static class ImageProjector
         /// Interns repeated strings so many fields share one instance of a type, relation or
         /// context.
         /// </summary>
-        string P(string v) => pool.TryGetValue(v, out var s) ? s : pool[v] = v;
+        string Intern(string v) => pool.TryGetValue(v, out var s) ? s : pool[v] = v;
 
         public void Node(XmlReader r)
         {
@@ -316,10 +316,10 @@ public static class ImageProjector
                 // Columns come only from field children of a fields element directly under the
                 // table.
                 if (depthInField == 2 && name == "field" && names[depth - 1] == "fields")
-                    tb.Columns.Add((Attr("name") ?? "", Attr("type") is { } ct ? P(ct) : null));
+                    tb.Columns.Add((Attr("name") ?? "", Attr("type") is { } ct ? Intern(ct) : null));
 
                 if (depthInField == 1 && (name is "rowKeys" or "colKeys"))
-                    tb.Keys.Add(new TableKey { Name = Attr("name"), Type = Attr("type") is { } kt ? P(kt) : null, Find = Attr("find") is { } f ? P(f) : null, PageKey = Attr("pageKey"), IsColumnKey = name == "colKeys" });
+                    tb.Keys.Add(new TableKey { Name = Attr("name"), Type = Attr("type") is { } kt ? Intern(kt) : null, Find = Attr("find") is { } f ? Intern(f) : null, PageKey = Attr("pageKey"), IsColumnKey = name == "colKeys" });
                 else if (depthInField == 2 && name == "key" && tb.Keys.Count > 0)
                     tb.Keys[^1].Values.Add((Attr("value"), Attr("caption")));
                 else if (depthInField >= 2 && name == "if" && tb.Keys.Count > 0 && names[fieldDepth + 1] is "rowKeys" or "colKeys")
@@ -366,8 +366,7 @@ public static class ImageProjector
             {
                 if (name == "options" && Attr("idref") is { } listId && listId.Length > 0)
                     field.PickLists.Add(listId);
-                var (sub, nm, vv, rr) = (depth, name, Attr("value"), Attr("idref"));
-                defEntryDepth = sub; defN = nm; defV = vv; defR = rr; defComputed = false;
+                (defEntryDepth, defN, defV, defR, defComputed) = (depth, name, Attr("value"), Attr("idref"), false);
                 optionCount = 0;
                 if (name == "options" && field.OptionsFrom is null)
                     field.OptionsFrom = Attr("idref") is { Length: > 0 } tab ? "table " + tab
@@ -397,11 +396,11 @@ public static class ImageProjector
             // Any element below a rule unit marks it computed; the first direct child names its
             // kind.
             if (unitDepth >= 0 && depth > unitDepth) unitComputed = true;
-            if (unitDepth >= 0 && depth == unitDepth + 1 && unitKind is null) unitKind = P(name);
+            if (unitDepth >= 0 && depth == unitDepth + 1 && unitKind is null) unitKind = Intern(name);
 
             // ─── a request the field makes of the host ───
             if (name == "request" && Attr("verb") is { } verb)
-                field.Requests.Add(new RequestUse(P(verb), P(defDepth >= 0 ? "definition" : worksheetDepth >= 0 ? "worksheet" : unitDepth >= 0 ? unitN! : "field")));
+                field.Requests.Add(new RequestUse(Intern(verb), Intern(defDepth >= 0 ? "definition" : worksheetDepth >= 0 ? "worksheet" : unitDepth >= 0 ? unitN! : "field")));
             // Only requests, externals and sessions inside these units bind the field; others
             // elsewhere are ignored for this.
             if (unitDepth >= 0 && unitN is "value" or "default" or "misc" or "minimum" or "maximum")
@@ -417,7 +416,7 @@ public static class ImageProjector
         /// <summary>The element the projection anchors on.</summary>
         void StartField(string kind, string id, int depth)
         {
-            field = new ProjectedField { Id = id, Kind = kind, Type = (kind == "table" ? Attr("tableType") : Attr("type")) is { } t ? P(t) : null, Parent = objects.Count > 0 ? objects[^1].Path : standaloneParent, Path = Attr("path"), Inherited = Attr("inherited") is { } inh ? P(inh) : null, Override = Attr("override") is { } ov ? P(ov) : null, AlwaysRun = Attr("alwaysRun") == "1" };
+            field = new ProjectedField { Id = id, Kind = kind, Type = (kind == "table" ? Attr("tableType") : Attr("type")) is { } t ? Intern(t) : null, Parent = objects.Count > 0 ? objects[^1].Path : standaloneParent, Path = Attr("path"), Inherited = Attr("inherited") is { } inh ? Intern(inh) : null, Override = Attr("override") is { } ov ? Intern(ov) : null, AlwaysRun = Attr("alwaysRun") == "1" };
             if (kind == "table")
                 field.Table = new ProjectedTable { Separator = Attr("separator") };
             fieldDepth = depth;
@@ -444,13 +443,13 @@ public static class ImageProjector
 
             // Same precedence as above: effect, then definition entry, worksheet, rule unit, plain
             // field; table units are named table/ and others rules/.
-            string context = P(effect is not null ? "affects/" + effect : defDepth >= 0 ? (defN is null ? "definition" : "definition/" + defN) : worksheetDepth >= 0 ? "worksheet" : unitDepth >= 0 ? (field!.Kind == "table" ? "table/" + unitN : "rules/" + unitN) : "field");
+            string context = Intern(effect is not null ? "affects/" + effect : defDepth >= 0 ? (defN is null ? "definition" : "definition/" + defN) : worksheetDepth >= 0 ? "worksheet" : unitDepth >= 0 ? (field!.Kind == "table" ? "table/" + unitN : "rules/" + unitN) : "field");
             foreach (var (n, v) in attrs)
                 if (IsReferenceAttribute(n) && v.Length > 0)
-                    field!.Refs.Add(new FieldRef(v, P(relation), effect is null ? null : P(effect), ui, context, P(element + "@" + n), false));
+                    field!.Refs.Add(new FieldRef(v, Intern(relation), effect is null ? null : Intern(effect), ui, context, Intern(element + "@" + n), false));
             // A tableRef may name its table by value rather than by idref.
             if (element == "tableRef" && Attr("idref") is null && Attr("value") is { Length: > 0 } tableName)
-                field!.Refs.Add(new FieldRef(tableName, P(relation), effect is null ? null : P(effect), ui, context, "tableRef@value", false));
+                field!.Refs.Add(new FieldRef(tableName, Intern(relation), effect is null ? null : Intern(effect), ui, context, "tableRef@value", false));
         }
 
         // ─── documents, views, pages ───
@@ -499,9 +498,9 @@ public static class ImageProjector
             // opened as cross-manuscript, including those of nested elements.
             if (frames.Count > 0 && frames[^1].Depth == depth)
             {
-                var (_, from, isQ) = frames[^1];
+                var (_, from, hasManuscript) = frames[^1];
                 frames.RemoveAt(frames.Count - 1);
-                if (isQ)
+                if (hasManuscript)
                     for (int i = from; i < field.Refs.Count; i++)
                         field.Refs[i] = field.Refs[i] with { CrossManuscript = true };
             }

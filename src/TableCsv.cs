@@ -21,8 +21,8 @@ public static class TableCsv
 
         var sb = new StringBuilder("\uFEFF");                          // BOM: these are Greek & co letters, we want Excel to detect utf-8
         // Row labels are only reliable when every row key has a fixed, non-empty value list.
-        var combos = rowKeys.All(k => !k.Conditional && k.Values.Count > 0);
-        if (!combos)
+        var labelled = rowKeys.All(k => !k.Conditional && k.Values.Count > 0);
+        if (!labelled)
             sb.Append(Line(["Note: a row key's values are conditional so rows are not labelled by key."]));
         else if (rowKeys.Count > 1)
             sb.Append(Line(["Note: row labels assume the first row key is outermost (inferred and not yet confirmed)."]));
@@ -37,12 +37,12 @@ public static class TableCsv
 
         // For two row keys with 2 and 3 values, this gives 6 labels, indexed 0–5 in order of the
         // rows.
-        var combosX = combos ? Combos(rowKeys) : [];
+        var rowCombos = labelled ? Combos(rowKeys) : [];
         for (var ri = 0; ri < t.Rows.Count; ri++)
         {
             List<string> cells = [];
             // Rows beyond the number of combinations get blank key cells instead of throwing.
-            cells.AddRange(combos && ri < combosX.Count ? combosX[ri] : rowKeys.Select(_ => ""));
+            cells.AddRange(labelled && ri < rowCombos.Count ? rowCombos[ri] : rowKeys.Select(_ => ""));
             // Row cells are split on the table's own separator but written with commas, so Line
             // quotes any cell that contains a comma.
             cells.AddRange((t.Rows[ri] ?? "").Split(sep));

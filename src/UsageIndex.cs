@@ -40,7 +40,7 @@ public sealed class UsageIndex
 
         var cap = Attr("caption");
         // An index of "3" gives "#3". This is used only when no name, id or caption is present.
-        var id = Attr("index") is { } i ? "#" + i : null;
+        var index = Attr("index") is { } i ? "#" + i : null;
         // A page or section with an absent or empty caption falls through to the general rule, and
         // its name is then never flagged as a reference.
         if (element == "page" || element == "section")
@@ -49,7 +49,7 @@ public sealed class UsageIndex
             if (name is { Length: > 0 })
                 return (name, modelIds.Contains(name));
         }
-        return (Attr("name") ?? Attr("id") ?? cap ?? id!, false);
+        return (Attr("name") ?? Attr("id") ?? cap ?? index!, false);
     }
 
     public DiscoveryResult Discovery { get; }
@@ -217,27 +217,27 @@ public sealed class UsageIndex
         var recs = For(id);
         // Placements are deduplicated per instance, but controls and the other counts take every
         // record.
-        var P = Places(recs);
+        var places = Places(recs);
         return new
         {
             placements = new
             {
-                topics = P.Where(r => r.Hit.Section == "topics").Select(r => With(new Dictionary<string, object?>
+                topics = places.Where(r => r.Hit.Section == "topics").Select(r => With(new Dictionary<string, object?>
                 {
                     ["topic"] = Named(r.Hit, "topic"), ["page"] = Named(r.Hit, "page"), ["section"] = Named(r.Hit, "section"),
                     ["captionIsRef"] = Nearest(r.Hit, "page") is { NameIsRef: true } || Nearest(r.Hit, "section") is { NameIsRef: true },
                     ["via"] = Via(r.Hit),
                 }, r)).ToList(),
-                modelCollections = P.Where(r => r.Hit.Section == "modelCollections")
+                modelCollections = places.Where(r => r.Hit.Section == "modelCollections")
                     .Select(r => With(new Dictionary<string, object?> { ["modelCollection"] = Named(r.Hit, "modelCollection"), ["viewModel"] = Named(r.Hit, "viewModel"), ["view"] = Named(r.Hit, "view"), ["via"] = Via(r.Hit) }, r))
                     .ToList(),
-                documents = P.Where(r => r.Hit.Section == "documents")
+                documents = places.Where(r => r.Hit.Section == "documents")
                     .Select(r => With(new Dictionary<string, object?> { ["documentSet"] = Named(r.Hit, "documentSet"), ["printDoc"] = Named(r.Hit, "printDoc"), ["via"] = Via(r.Hit) }, r))
                     .ToList(),
-                schemaMaps = P.Where(r => r.Hit.Section == "schemaMaps")
+                schemaMaps = places.Where(r => r.Hit.Section == "schemaMaps")
                     .Select(r => With(new Dictionary<string, object?> { ["schemaMap"] = Named(r.Hit, "schemaMap"), ["element"] = r.Hit.Element, ["via"] = Via(r.Hit) }, r))
                     .ToList(),
-                elsewhere = P.Where(r => r.Hit.Section is not ("topics" or "modelCollections" or "documents" or "schemaMaps"))
+                elsewhere = places.Where(r => r.Hit.Section is not ("topics" or "modelCollections" or "documents" or "schemaMaps"))
                     .Select(r => With(new Dictionary<string, object?> { ["section"] = r.Hit.Section, ["path"] = string.Join("/", r.Hit.Ancestors.Select(a => a.Element).Append(r.Hit.Element)), ["via"] = Via(r.Hit) }, r)).ToList(),
             },
             controls = recs.Where(r => r.Class is UsageClass.Control or UsageClass.NameMatch or UsageClass.Unclassified)
@@ -246,7 +246,7 @@ public sealed class UsageIndex
             comments = recs.Count(r => r.Class == UsageClass.Comment),
             counts = new
             {
-                placements = P.Count,
+                placements = places.Count,
                 controls = recs.Count(r => r.Class == UsageClass.Control),
                 unclassified = recs.Count(r => r.Class == UsageClass.Unclassified),
                 computes = recs.Count(r => r.Class == UsageClass.Compute),
@@ -267,9 +267,9 @@ public sealed class UsageIndex
         // Section counts are distinct placements, whereas the controls count takes every Control
         // record.
         var places = Places(recs);
-        int P(string section) => places.Count(r => r.Hit.Section == section);
-        return new { topics = P("topics"), modelCollections = P("modelCollections"),
-                     documents = P("documents"), schemaMaps = P("schemaMaps"),
+        int Placed(string section) => places.Count(r => r.Hit.Section == section);
+        return new { topics = Placed("topics"), modelCollections = Placed("modelCollections"),
+                     documents = Placed("documents"), schemaMaps = Placed("schemaMaps"),
                      controls = recs.Count(r => r.Class == UsageClass.Control) };
     }
 

@@ -85,7 +85,7 @@ public sealed class DependencyGraph(ImageProjection image)
         var refs = Nodes().SelectMany(f => f.Refs).ToList();
         var used = refs.Where(r => image.Fields.ContainsKey(r.To)).GroupBy(r => r.To)
             .OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.Ordinal).Take(top);
-        var using_ = Nodes().Where(f => f.Refs.Count > 0).OrderByDescending(f => f.Refs.Count)
+        var referencing = Nodes().Where(f => f.Refs.Count > 0).OrderByDescending(f => f.Refs.Count)
             .ThenBy(f => f.Id, StringComparer.Ordinal).Take(top);
         return
         [
@@ -93,7 +93,7 @@ public sealed class DependencyGraph(ImageProjection image)
             $"{refs.Count(r => !image.Fields.ContainsKey(r.To) && image.ObjectIds.Contains(r.To))} to objects, " +
             $"{refs.Count(r => r.CrossManuscript)} to other manuscripts, {DanglingByField().Values.Sum()} dangling)",
             "most referenced: " + string.Join(", ", used.Select(g => $"{g.Key} {g.Count()}")),
-            "most referencing: " + string.Join(", ", using_.Select(f => $"{f.Id} {f.Refs.Count}")),
+            "most referencing: " + string.Join(", ", referencing.Select(f => $"{f.Id} {f.Refs.Count}")),
         ];
     }
 }

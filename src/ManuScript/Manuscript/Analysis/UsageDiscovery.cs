@@ -50,7 +50,7 @@ public static class UsageDiscovery
 
     public static DiscoveryResult Discover(
         Stream stream, IReadOnlySet<string> modelIds,
-        Func<string, IReadOnlyList<(string Name,string Value)>, (string Name, bool Id)> nameOf,
+        Func<string, IReadOnlyList<(string Name,string Value)>, (string Name, bool NameIsRef)> nameOf,
         string imageRoot = "ManuScript", string modelSection = "model",
         bool measureMemory = false)
     {
@@ -73,7 +73,7 @@ public static class UsageDiscovery
 
         // Interns names so each distinct element or attribute name is stored once and shared by
         // every key, stat and hit that uses it.
-        string P(string s) => pool.TryGetValue(s, out var p) ? p : pool[s] = s;
+        string Intern(string s) => pool.TryGetValue(s, out var p) ? p : pool[s] = s;
 
         void Enter(string name)
         {
@@ -87,7 +87,7 @@ public static class UsageDiscovery
             // What directly hangs under the image root.
             if (depth == rootDepth + 1)
             {
-                section = P(name);
+                section = Intern(name);
                 result.Sections.Add(section);
                 // The model section is where the ids come from, so scanning it would match every
                 // id against itself.
@@ -98,14 +98,14 @@ public static class UsageDiscovery
             if (section is null || depth <= rootDepth) return;   // the root itself carries no values
 
             result.ElementsPerSection[section] = result.ElementsPerSection.GetValueOrDefault(section) + 1;
-            var element = P(name);
+            var element = Intern(name);
 
             string? selfName = null;
             bool named = false;
 
             foreach (var (attrName, value) in attrs)
             {
-                var key = (section, element, P(attrName));
+                var key = (section, element, Intern(attrName));
                 if (!result.Pairs.TryGetValue(key, out var stat)) result.Pairs[key] = stat = new(section, element, key.Item3);
                 stat.Total++;
 
@@ -123,9 +123,8 @@ public static class UsageDiscovery
 
             // Every counted element is pushed, matched or not, so that Leave can pop exactly once
             // per push.
-            var (n, idd) = nameOf(element, attrs);
-            (string name, bool id) me = (n is null ? null! : P(n), idd);
-            stack.Add(new(element, me.name, me.id));
+            var (n, nameIsRef) = nameOf(element, attrs);
+            stack.Add(new(element, n is null ? null! : Intern(n), nameIsRef));
         }
 
         void Leave()
