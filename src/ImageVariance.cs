@@ -36,7 +36,7 @@ public sealed record ImageVariance(int Indexed, int Projected,
         // sides give a value. The model side counts as overridden when Override has at least one
         // element, and a null Override counts as not overridden.
         var overrides = imageOverride == null ? new List<OverrideDifference>()
-            : indexed.Select(i => new { Id = i, Index = (bool?)imageOverride(i),
+            : indexed.Select(i => new { Id = i, Index = imageOverride(i),
                             Image = model.Fields.TryGetValue(i, out var f) ? (bool?)(f.Override?.Length > 0) : null })
                      .Where(x => x.Index != null && x.Image != null && x.Index != x.Image)
                      .Select(x => new OverrideDifference(x.Id, x.Image.Value, x.Index.Value)).ToList();

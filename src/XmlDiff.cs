@@ -31,7 +31,7 @@ public static class XmlDiff
             Add(diffs, max, $"{path} @{attr.Name.LocalName}: only in the second ({Show(attr.Value)})");
         // Order is checked only when the counts match, and is reported only if the two name sets
         // agree.
-        if (ax.Count == bx.Count && !ax.Select(x => x.Name).SequenceEqual(System.Linq.Enumerable.Select(bx, y => y.Name)))
+        if (ax.Count == bx.Count && !ax.Select(x => x.Name).SequenceEqual(bx.Select(y => y.Name)))
         {
             // Same attributes by name in a different order.
             if (ax.Select(x => x.Name).OrderBy(n => n.ToString()).SequenceEqual(bx.Select(y => y.Name).OrderBy(n => n.ToString())))
