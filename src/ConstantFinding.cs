@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <param name="ValueUses">Uses whose values were literals.</param>
 /// <param name="IdrefShare"><paramref name="IdrefUses"/> / total uses.</param>
 /// <param name="DistinctLiterals">Distinct literal normal forms.</param>
-/// <param name="Admitted">Whether a model-wide idref finding may be reported (SPEC §13).</param>
+/// <param name="Admitted">Whether a model-wide idref finding may be reported.</param>
 /// <param name="DistinctIdrefs">Distinct values across all idref uses.</param>
 /// <param name="TopIdref">The value the element takes most often, across all of its idref uses.</param>
 /// <param name="TopIdrefUses">How many idref uses take that value.</param>

@@ -1,6 +1,6 @@
 using System.Linq;
 
-/// <summary>Definitions of the findings this program can report (SPEC §13), as re-runnable checks. The
+/// <summary>Definitions of the findings this program can report, as re-runnable checks. The
 /// <see cref="Implemented"/> table lists every check this host has. <see cref="Ran"/> prints each check whose input was
 /// read, with 0 when it found nothing, so "not reported" can mean "was checked and found nothing".</summary>
 public static class Findings
@@ -111,11 +111,11 @@ public static class Findings
         return findings;
     }
 
-    /// <summary>The document's consistency status under the defect rules of SPEC §13.</summary>
+    /// <summary>The document's consistency status under the defect rules.</summary>
     public static string Status(System.Collections.Generic.IEnumerable<Finding> findings, bool defectChecksRan) =>
         !defectChecksRan ? "unchecked" : findings.Any(f => f.Category == Defect) ? "violation" : "clean";
 
-    /// <summary>A literal-where-idref finding with its suggestion (SPEC §13). The ratio is the suggestion's count over
+    /// <summary>A literal-where-idref finding with its suggestion. The ratio is the suggestion's count over
     /// the cohort it is elected from, or none when that cohort is empty.</summary>
     private static Finding Literal(ManuscriptModel m, ConstantFinding v)
     {
@@ -135,8 +135,8 @@ public static class Findings
         return new Finding(LiteralWhereIdref, Inconsistency, v.Field, basis, s.Of > 0 ? (double)s.Count / s.Of : null, null, new { v.Element, v.Literal, Suggested = idref }, $"{v.Element} value=\"{v.Literal}\" — {SuggestText(v, s)}");
     }
 
-    /// <summary>A field whose block follows one or more value references to definitions the loaded model does not have
-    /// (SPEC §12): a defect, because the value tree references a definition that is not in the model.</summary>
+    /// <summary>A field whose block follows one or more value references to definitions the loaded model does not have:
+    /// a defect, because the value tree references a definition that is not in the model.</summary>
     private static Finding Dangling(string fieldId, int n) =>
         new Finding(DanglingRefs, Defect, fieldId, null, null, n, null, $"{n} value reference{(n == 1 ? "" : "s")} the value tree follows resolve{(n == 1 ? "s" : "")} to nothing in the loaded model");
 

@@ -1,4 +1,4 @@
-/// <summary>The verdict on a pair of functions that share a phase code.</summary>
+/// <summary>The verdict on an element/attribute pair: whether its values are references.</summary>
 public enum PairVerdict { Referential, Uncertain, Coincidental }
 
 /// <summary>
