@@ -50,7 +50,7 @@ public sealed class DependencyGraph(ImageProjection image)
     /// <summary>Each object this field iterates that other fields iterate too, with how many fields do.</summary>
     public IEnumerable<(string Declaration, int Fields)> SharedIterations(string id) =>
         Field(id) is { } field
-            ? Iterated(field).Select(o => (o, Iterators[o].Count())).Where(s => s.Item2 > 1)
+            ? Iterated(field).Select(o => (Declaration: o, Fields: Iterators[o].Count())).Where(s => s.Fields > 1)
             : [];
 
     /// <summary>This field's lookup keys whose literal the looked-up table's key of that name does not list.</summary>
